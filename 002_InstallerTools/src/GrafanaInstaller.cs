@@ -163,7 +163,7 @@ namespace InstallerTools
             try
             {
                 var result = await winServiceUtil.UninstallService(grafanaServiceName);
-                if (result != WindowsServiceUtil.UninstallResult.Success)
+                if (result != WindowsServiceUtil.UninstallResult.SUCCESS)
                 {
                     logger.Error("Cannot delete the service : " + string.Format("{0}", result));
                     return false;

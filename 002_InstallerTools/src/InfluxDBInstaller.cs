@@ -288,7 +288,7 @@ namespace InstallerTools
             try
             {
                 var result = await winServiceUtil.UninstallService(influxServiceName);
-                if (result != WindowsServiceUtil.UninstallResult.Success)
+                if (result != WindowsServiceUtil.UninstallResult.SUCCESS)
                 {
                     logger.Error("Cannot delete the service : " + string.Format("{0}",result));
                     return false;

@@ -119,7 +119,7 @@ namespace InstallerTools
 
             // 現在の値を取得
             int current_value = 0;
-            bool is_success = WindowsUtil.RegistryUtil.GetRegistryValue<int>(RegistryUtil.RegistryKeyKind.HKLM, key_path, "ServicesPipeTimeout", ref current_value);
+            bool is_success = WindowsUtil.RegistryUtil.GetRegistryValue<int>(RegistryUtil.RegistryKeyKind.LOCAL_MACHINE, key_path, "ServicesPipeTimeout", out current_value);
             if (is_success)
             {
                 if (current_value == (service_pipe_timeout_sec * 1000))
@@ -128,7 +128,7 @@ namespace InstallerTools
                 }
             }
 
-            return  WindowsUtil.RegistryUtil.SetRegistryValue<int>(RegistryUtil.RegistryKeyKind.HKLM, key_path, "ServicesPipeTimeout", service_pipe_timeout_sec * 1000);
+            return  WindowsUtil.RegistryUtil.SetRegistryValue<int>(RegistryUtil.RegistryKeyKind.LOCAL_MACHINE, key_path, "ServicesPipeTimeout", service_pipe_timeout_sec * 1000);
 
         }
 

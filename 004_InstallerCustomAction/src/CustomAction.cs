@@ -55,7 +55,7 @@ namespace InstallerCustomAction
 
             // The whole request arrives as one argument split on semicolons; outer quotes are
             // stripped first so the first and last fields do not keep them.
-            string[] prms = args[0].Trim('"').Split(";");
+            string[] prms = args[0].Trim('"').Split(';');
 
             for (int i = 0; i < prms.Length; i++)
             {
@@ -141,10 +141,10 @@ namespace InstallerCustomAction
 
                 // データベース構成の設定
                 influx_option.DatabaseInfoList.Add(new InfluxDatabaseInfo(
-                    dbName: "fsd4150",
-                    durationTunit: DurationTunit.h, // タイムユニット：時
-                    retentionPolicyDurationT: 0,    // 保存期間：無制限
-                    shardDurationT: 168));
+                    db_name: "fsd4150",
+                    duration_unit: DurationTunit.HOUR, // タイムユニット：時
+                    duration: 0,    // 保存期間：無制限
+                    shard_duration: 168));
 
                 // If the database install fails, the search path is left unchanged.
                 InfluxDBInstaller Installer50 = new InfluxDBInstaller(influx_option);
