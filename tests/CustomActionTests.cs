@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Tests
 {
+    // Install removes a service named influxdservice before it deploys, so the tests that install run one at a time.
+    [Collection("influxdservice")]
     public class CustomActionTests
     {
         private static Task<int> RunMain(params string[] args)

@@ -9,6 +9,7 @@ using static InstallerTools.InfluxDBInstaller;
 
 namespace Tests
 {
+    [Collection("influxdservice")]
     public class InfluxDBInstallerTests
     {
         private static InfluxInstallOption CustomActionOption(TestFolder folder)
