@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using InstallerTools;
 using Utility;
 using Xunit;
@@ -44,8 +45,8 @@ namespace Tests
             {
                 Assert.True(NetworkPortUtil.AddToFireWall(name, null, "/opt/server/server.exe"));
                 string shown = ShowRule(name);
-                Assert.Single(shown.Split(new[] { "Rule Name:" }, System.StringSplitOptions.None), part => part.Contains("Program: /opt/server/server.exe"));
-                Assert.Equal(2, shown.Split(new[] { "Rule Name:" }, System.StringSplitOptions.None).Length);
+                Assert.Single(Regex.Matches(shown, "Rule Name:"));
+                Assert.Contains("Program: /opt/server/server.exe", shown);
 
                 Assert.True(NetworkPortUtil.DeleteFromFireWall("installer-test-no-such-rule"));
             }
