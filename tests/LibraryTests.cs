@@ -71,6 +71,9 @@ namespace Tests
             Assert.True(StringUtil.IsIpAddress("0.0.0.0"));
             Assert.False(StringUtil.IsIpAddress("1.2.3"));
             Assert.False(StringUtil.IsIpAddress("1234.1234.1234.1"));
+            Assert.True(StringUtil.IsIpAddress("255.255.255.255"));
+            Assert.False(StringUtil.IsIpAddress("256.0.0.1"));
+            Assert.False(StringUtil.IsIpAddress("\u0661.\u0662.\u0663.\u0664"));
             Assert.False(StringUtil.IsIpAddress("a.b.c.d"));
             Assert.False(StringUtil.IsIpAddress(null));
 
@@ -112,7 +115,7 @@ namespace Tests
             Assert.Equal("xab", sb.ToString());
             sb = new StringBuilder("ab");
             StringUtil.TrimEndSB(sb, "ab");
-            Assert.Equal("ab", sb.ToString());
+            Assert.Equal("", sb.ToString());
         }
     }
 

@@ -49,10 +49,9 @@ namespace Utility
             int remove_str_len = remove_str.Length;
             int sb_len         = sb.Length;
 
-            // Removes at most one trailing copy of remove_str. The strict ">" means a builder
-            // exactly equal to remove_str is left untouched, e.g. "ab" with "ab" stays "ab", while
+            // Removes at most one trailing copy of remove_str, e.g. "ab" with "ab" becomes "" and
             // "xab" becomes "x".
-            if (sb_len > remove_str_len && sb.ToString(sb_len - remove_str_len, remove_str_len) == remove_str)
+            if (sb_len >= remove_str_len && sb.ToString(sb_len - remove_str_len, remove_str_len) == remove_str)
             {
                 sb.Remove(sb_len - remove_str_len, remove_str_len);
             }
@@ -186,11 +185,18 @@ namespace Utility
             }
             try
             {
-                // match [00x.00x.00x.00x] 
-                var result = Regex.Match(val, @"^(\d+)\.(\d+)\.(\d+)\.(\d+)$");
+                // match [00x.00x.00x.00x], ASCII digits only, each part 0-255
+                var result = Regex.Match(val, @"^([0-9]+)\.([0-9]+)\.([0-9]+)\.([0-9]+)$");
                 if(result.Success == false)
                 {
                     return false;
+                }
+                for(int i = 1; i <= 4; i++)
+                {
+                    if(int.Parse(result.Groups[i].Value) > 255)
+                    {
+                        return false;
+                    }
                 }
             }
             catch(System.Exception)
