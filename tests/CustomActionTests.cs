@@ -6,8 +6,9 @@ using Xunit;
 
 namespace Tests
 {
-    // Install removes a service named influxdservice before it deploys, so the tests that install run one at a time.
-    [Collection("influxdservice")]
+    // Install removes a service named influxdservice before it deploys, and each service install sets the one
+    // machine-wide pipe timeout, so the tests that install services run one at a time.
+    [Collection("services")]
     public class CustomActionTests
     {
         private static Task<int> RunMain(params string[] args)

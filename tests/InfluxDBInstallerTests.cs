@@ -9,7 +9,7 @@ using static InstallerTools.InfluxDBInstaller;
 
 namespace Tests
 {
-    [Collection("influxdservice")]
+    [Collection("services")]
     public class InfluxDBInstallerTests
     {
         private static InfluxInstallOption CustomActionOption(TestFolder folder)
@@ -54,7 +54,7 @@ namespace Tests
                     Assert.Contains($"dir = \"{folder.Combine("data")}/data\"", config);
                     Assert.Contains($"wal-dir = \"{folder.Combine("wal")}\"", config);
                     Assert.Equal(WindowsServiceUtil.ServiceStatus.RUNNING, new WindowsServiceUtil().GetStatus("influxdservice"));
-                    Assert.Equal(300000, TestFolder.PipeTimeout("influxdservice"));
+                    Assert.Equal(300000, TestFolder.PipeTimeout());
 
                     Assert.Equal("user,admin\nsite_admin,true\nro_user,false\n", AskServer("SHOW USERS"));
                     Assert.Contains("databases,fsd4150\n", AskServer("SHOW DATABASES"));

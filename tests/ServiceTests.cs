@@ -6,6 +6,7 @@ using static InstallerTools.WindowsServiceUtil;
 
 namespace Tests
 {
+    [Collection("services")]
     public class ServiceTests
     {
         private readonly WindowsServiceUtil serviceUtil = new WindowsServiceUtil();
@@ -21,7 +22,7 @@ namespace Tests
                 try
                 {
                     Assert.Equal(InstallResult.SUCCESS, await serviceUtil.InstallService(name, exe_path, 120));
-                    Assert.Equal(120000, TestFolder.PipeTimeout(name));
+                    Assert.Equal(120000, TestFolder.PipeTimeout());
                     Assert.Equal(ServiceStatus.RUNNING, serviceUtil.GetStatus(name));
 
                     Assert.True(await serviceUtil.StopService(name));
@@ -65,7 +66,7 @@ namespace Tests
                     string xml_path = folder.Combine("install", "grafana", "bin", "grafana-service.xml");
                     Assert.True(File.Exists(xml_path));
                     Assert.Equal(ServiceStatus.RUNNING, serviceUtil.GetStatus(name));
-                    Assert.Equal(300000, TestFolder.PipeTimeout(name));
+                    Assert.Equal(300000, TestFolder.PipeTimeout());
 
                     Assert.True(installer.CheckAlreadyInstall());
                     File.AppendAllText(xml_path, "<!-- kept -->");

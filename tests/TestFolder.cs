@@ -43,9 +43,9 @@ namespace Tests
             ZipFile.CreateFromDirectory(content_dir, zip_path, CompressionLevel.Fastest, true);
         }
 
-        public static int PipeTimeout(string service_name)
+        public static int PipeTimeout()
         {
-            RegistryUtil.GetRegistryValue(RegistryUtil.RegistryKeyKind.LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\Services\" + service_name, "ServicesPipeTimeout", out int value);
+            RegistryUtil.GetRegistryValue(RegistryUtil.RegistryKeyKind.LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\Control", "ServicesPipeTimeout", out int value);
             return value;
         }
 

@@ -237,7 +237,11 @@ namespace InstallerTools
                 {
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
-                        entry.FullName.TrimEnd('/');
+                        if (entry.FullName.TrimEnd('/').Split('/')[0] != install_dir_name)
+                        {
+                            logger.Error("Zip root folder is not " + install_dir_name + ".: " + entry.FullName);
+                            return false;
+                        }
                         break;
                     }
                 }

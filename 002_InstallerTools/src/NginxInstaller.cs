@@ -179,6 +179,11 @@ namespace InstallerTools
                     foreach(var item in zipArchive.Entries)
                     {
                         zip_root_dir_name = item.FullName.TrimEnd('/');
+                        if (zip_root_dir_name.Split('/')[0] != install_dir_name)
+                        {
+                            logger.Error($"Zip root folder is not {install_dir_name}.: {item.FullName}");
+                            return false;
+                        }
                         break;
                     }
                 }

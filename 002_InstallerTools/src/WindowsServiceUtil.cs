@@ -109,13 +109,14 @@ namespace InstallerTools
 
 
         /// <summary>
-        /// Writes ServicesPipeTimeout in milliseconds under the service's HKLM key. For example,
-        /// 300 becomes 300000. The write is skipped when the stored value already matches.
+        /// Writes ServicesPipeTimeout in milliseconds under HKLM's global Control key, the only place
+        /// Windows reads it, so it applies to every service. For example, 300 becomes 300000. The
+        /// write is skipped when the stored value already matches.
         /// </summary>
         public bool SetServicePipeTimeout(string service_name, int service_pipe_timeout_sec)
         {
 
-            string key_path = @"SYSTEM\CurrentControlSet\Services\" + service_name;
+            string key_path = @"SYSTEM\CurrentControlSet\Control";
 
             // 現在の値を取得
             int current_value = 0;
