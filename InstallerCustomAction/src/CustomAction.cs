@@ -104,24 +104,24 @@ namespace InstallerCustomAction
                         }
                 }
 
-                string no50_source_path = prms[1];
+                string source_path = prms[1];
 
-                string no50_install_path = prms[2];
+                string install_path = prms[2];
 
-                string no50_data_path = prms[3];
+                string data_path = prms[3];
 
-                string no50_log_path = prms[4];
+                string wal_path = prms[4];
 
                 // Only the install folder is made absolute; it is later used for the search-path
                 // entry, which must not depend on the current directory.
-                no50_install_path = Path.GetFullPath(no50_install_path);
+                install_path = Path.GetFullPath(install_path);
 
                 InfluxInstallOption influx_option = new InfluxInstallOption
                 {
-                    SourceZipPath = Path.Combine(no50_source_path, zipFileName),
-                    InstallParentPath = no50_install_path,
+                    SourceZipPath = Path.Combine(source_path, zipFileName),
+                    InstallParentPath = install_path,
                     InstallDirName = "influxdb",
-                    ConfInfoList = new InfluxConfInfo("<DATA_DIR>", no50_data_path, "<CACHE_DIR>", no50_log_path)
+                    ConfInfoList = new InfluxConfInfo("<DATA_DIR>", data_path, "<CACHE_DIR>", wal_path)
                 };
 
                 // 特権ユーザーを追加
@@ -147,9 +147,9 @@ namespace InstallerCustomAction
                     shard_duration: 168));
 
                 // If the database install fails, the search path is left unchanged.
-                InfluxDBInstaller Installer50 = new InfluxDBInstaller(influx_option);
-                InfluxInstallResult result50 = await Installer50.Install();
-                if (!result50.IsSuccess)
+                InfluxDBInstaller influx_installer = new InfluxDBInstaller(influx_option);
+                InfluxInstallResult influx_result = await influx_installer.Install();
+                if (!influx_result.IsSuccess)
                 {
                     DebugPrint(string.Format("Error{0}", (int)InstallerErrorKind.INFLUX_INSTALL_ERROR));
                     logger.Error(string.Format("Error : {0}", InstallerErrorKind.INFLUX_INSTALL_ERROR));
