@@ -25,7 +25,7 @@ namespace Tests
             read_only_user.ReadAccessDbNameForStandardUser.Add("fsd4150");
             option.UserInfoList.Add(new InfluxUserInfo(CustomAction.adminUserName, CustomAction.adminPassword, true));
             option.UserInfoList.Add(read_only_user);
-            option.DatabaseInfoList.Add(new InfluxDatabaseInfo("fsd4150", DurationTunit.HOUR, 0, 168));
+            option.DatabaseInfoList.Add(new InfluxDatabaseInfo("fsd4150", DurationUnit.HOUR, 0, 168));
             return option;
         }
 

@@ -142,7 +142,7 @@ namespace InstallerCustomAction
                 // データベース構成の設定
                 influx_option.DatabaseInfoList.Add(new InfluxDatabaseInfo(
                     db_name: "fsd4150",
-                    duration_unit: DurationTunit.HOUR, // タイムユニット：時
+                    duration_unit: DurationUnit.HOUR, // タイムユニット：時
                     duration: 0,    // 保存期間：無制限
                     shard_duration: 168));
 

@@ -79,7 +79,7 @@ namespace InstallerTools
             }
         }
 
-        public enum DurationTunit
+        public enum DurationUnit
         {
             HOUR,
             DAY,
@@ -89,14 +89,14 @@ namespace InstallerTools
         public class InfluxDatabaseInfo
         {
             public string DatabaseName { get; set; }
-            public DurationTunit RetentionPolicyDurationUnit { get; set; }
+            public DurationUnit RetentionPolicyDurationUnit { get; set; }
             public int RetentionPolicyDuration { get; set; }
             /// <summary>
             /// Shard duration is always expressed in hours, whatever RetentionPolicyDurationUnit
             /// is.
             /// </summary>
             public int ShardRetentionPolicyDuration { get; set; }
-            public InfluxDatabaseInfo(string db_name, DurationTunit duration_unit, int duration, int shard_duration)
+            public InfluxDatabaseInfo(string db_name, DurationUnit duration_unit, int duration, int shard_duration)
             {
                 DatabaseName = db_name;
                 RetentionPolicyDurationUnit = duration_unit;
@@ -579,13 +579,13 @@ namespace InstallerTools
             // DurationのUnit
             switch (db_info.RetentionPolicyDurationUnit)
             {
-                case DurationTunit.INFINITY:
+                case DurationUnit.INFINITY:
                     duration_info_string = "INF";
                     break;
-                case DurationTunit.DAY:
+                case DurationUnit.DAY:
                     duration_info_string = Utility.StringUtil.Connect(duration.ToString(), "d");
                     break;
-                case DurationTunit.HOUR:
+                case DurationUnit.HOUR:
                     duration_info_string = Utility.StringUtil.Connect(duration.ToString(), "h");
                     break;
                 default:
