@@ -258,18 +258,18 @@ namespace InstallerTools
 
                 bool bCreateConfig = false;
                 // influxdb.conf の編集
-                foreach(var files in influxCopyFiles)
+                foreach(var file_name in influxCopyFiles)
                 {
                     // The configuration is rewritten with the paths substituted instead of copied;
                     // the other files are copied and overwrite any existing ones.
-                    if (files == influxConfFileName)
+                    if (file_name == influxConfFileName)
                     {
                         var createfilepath = Path.Combine(target_dir, influxConfFileName);
-                        bCreateConfig = CreateConfig(Path.Combine(basedir, files), createfilepath, influx_conf_info);
+                        bCreateConfig = CreateConfig(Path.Combine(basedir, file_name), createfilepath, influx_conf_info);
                         continue;
                     }
 
-                    File.Copy(Path.Combine(basedir, files), Path.Combine(target_dir, files), true);
+                    File.Copy(Path.Combine(basedir, file_name), Path.Combine(target_dir, file_name), true);
                 }
 
                 // A missing configuration template makes CreateConfig return false, and that fails
@@ -416,9 +416,7 @@ namespace InstallerTools
             {
                 if (user_info.IsAdmin)
                 {
-                    string[] arrytmp2 = { "-username", "\"" + user_info.UserName + "\"", "-password", "\"" + user_info.Password + "\"" };
-                    System.Array.Resize(ref auth_info, arrytmp2.Length);
-                    System.Array.Copy(arrytmp2, auth_info, auth_info.Length);
+                    auth_info = new string[] { "-username", "\"" + user_info.UserName + "\"", "-password", "\"" + user_info.Password + "\"" };
                     break;
                 }
             }
@@ -426,14 +424,14 @@ namespace InstallerTools
             // ユーザーを作成
             foreach (var user_info in user_infos)
             {
-                string with_all_privilages = "";
+                string with_all_privileges = "";
                 if (user_info.IsAdmin)
                 {
-                    with_all_privilages = " WITH ALL PRIVILEGES";
+                    with_all_privileges = " WITH ALL PRIVILEGES";
                 }
 
                 // Only the password is escaped; the user name goes into the statement as is.
-                string[] command = { influx_exe_name, "-execute", "\"CREATE USER " + user_info.UserName + " WITH PASSWORD \'" + EscapeInfluxString(user_info.Password) + "\'" + with_all_privilages + "\"" };
+                string[] command = { influx_exe_name, "-execute", "\"CREATE USER " + user_info.UserName + " WITH PASSWORD \'" + EscapeInfluxString(user_info.Password) + "\'" + with_all_privileges + "\"" };
                 bSetup = await ExecuteInfluxCommand(command, auth_info);
                 if (!bSetup)
                 {
@@ -526,9 +524,9 @@ namespace InstallerTools
 
             if (auth_info.Length != 0)
             {
-                var tmp2 = command.Length;
-                Array.Resize(ref command, tmp2 + auth_info.Length);
-                Array.Copy(auth_info, 0, command, tmp2, auth_info.Length);
+                var command_length = command.Length;
+                Array.Resize(ref command, command_length + auth_info.Length);
+                Array.Copy(auth_info, 0, command, command_length, auth_info.Length);
             }
 
             int retry_count = 0;
