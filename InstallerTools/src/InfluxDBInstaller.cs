@@ -189,7 +189,6 @@ namespace InstallerTools
             try
             {
                 bool bInstall = false;
-                string targetPath = Path.Combine(option.InstallParentPath, option.InstallDirName);
                 if (!CheckAlreadyInstall())
                 {
                     bInstall = true;

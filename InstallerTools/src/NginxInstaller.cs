@@ -104,7 +104,6 @@ namespace InstallerTools
             try
             {
                 bool is_newinstall = false;
-                string nginx_install_path = Path.Combine(option.InstallParentPath, option.InstallDirName);
 
                 // This must be decided before anything is created on disk. CreateDirectory below
                 // makes only the parent folder, so it does not affect this check.
