@@ -28,8 +28,7 @@ namespace InstallerTools
         /// </summary>
         public bool IsExistsService(string service_name)
         {
-            bool result = ServiceController.GetServices().Any(s => s.ServiceName == service_name);
-            return result;
+            return ServiceController.GetServices().Any(s => s.ServiceName == service_name);
         }
 
         public enum ServiceStatus { NOT_EXIST, STOPPED, START_PENDING, STOP_PENDING, RUNNING, CONTINUE_PENDING, PAUSE_PENDING, PAUSED }
@@ -60,8 +59,8 @@ namespace InstallerTools
         {
             try
             {
-                ServiceStatus service_stats = GetStatus(service_name);
-                if(service_stats == ServiceStatus.NOT_EXIST)
+                ServiceStatus service_status = GetStatus(service_name);
+                if(service_status == ServiceStatus.NOT_EXIST)
                 {
 
                     string[] args = { "sc.exe", "create", service_name ?? "", "binPath=", service_exe_path ?? "" , "start=", "auto" };
