@@ -69,15 +69,14 @@ namespace Utility
 
             // Capacity is twice the input length, which is the most the output can reach with at
             // most one underscore per character.
-            var sb     = new System.Text.StringBuilder(camel.Length + camel.Length);
-            var camel_ = camel.ToCharArray();
-            for (int i = 0; i < camel_.Length; i++)
+            var sb = new System.Text.StringBuilder(camel.Length + camel.Length);
+            for (int i = 0; i < camel.Length; i++)
             {
-                var c = camel_[i];
+                var c = camel[i];
                 // An underscore goes in only on a lower-to-upper boundary, so runs of capitals
                 // stay joined: "ParseHTTPValue" gives "parse_httpvalue", and "userId" gives
                 // "user_id".
-                if(char.IsUpper(c) && i >= 1 && char.IsLower(camel_[i-1]))
+                if(char.IsUpper(c) && i >= 1 && char.IsLower(camel[i-1]))
                 {
                     sb.Append(sb.Length != 0 ? "_" : "").Append(Char.ToLower(c));
                 }
@@ -99,14 +98,13 @@ namespace Utility
                 return camel;
             }
 
-            var sb     = new System.Text.StringBuilder(camel.Length + camel.Length);
-            var camel_ = camel.ToCharArray();
-            for (int i = 0; i < camel_.Length; i++)
+            var sb = new System.Text.StringBuilder(camel.Length + camel.Length);
+            for (int i = 0; i < camel.Length; i++)
             {
-                var c = camel_[i];
+                var c = camel[i];
                 // The same boundary rule as CamelToSnake, with the output upper-cased: "userId"
                 // gives "USER_ID".
-                if(char.IsUpper(c) && i >= 1 && char.IsLower(camel_[i-1]))
+                if(char.IsUpper(c) && i >= 1 && char.IsLower(camel[i-1]))
                 {
                     sb.Append(sb.Length != 0 ? "_" : "").Append(Char.ToUpper(c));
                 }
