@@ -19,7 +19,7 @@ namespace Tests
                 SourceZipPath = folder.Combine("source", "influxdb-1.8.10_windows_amd64.zip"),
                 InstallParentPath = folder.Combine("install"),
                 InstallDirName = "influxdb",
-                ConfInfoList = new InfluxConfInfo("<DATA_DIR>", folder.Combine("data"), "<CACHE_DIR>", folder.Combine("wal"))
+                ConfInfo = new InfluxConfInfo("<DATA_DIR>", folder.Combine("data"), "<CACHE_DIR>", folder.Combine("wal"))
             };
             var read_only_user = new InfluxUserInfo("ro_user", "<READONLY_PASSWORD>", false);
             read_only_user.ReadAccessDbNameForStandardUser.Add("fsd4150");

@@ -121,7 +121,7 @@ namespace InstallerCustomAction
                     SourceZipPath = Path.Combine(source_path, zipFileName),
                     InstallParentPath = install_path,
                     InstallDirName = "influxdb",
-                    ConfInfoList = new InfluxConfInfo("<DATA_DIR>", data_path, "<CACHE_DIR>", wal_path)
+                    ConfInfo = new InfluxConfInfo("<DATA_DIR>", data_path, "<CACHE_DIR>", wal_path)
                 };
 
                 // 特権ユーザーを追加

@@ -24,7 +24,7 @@ namespace InstallerTools
             /// Keywords are placeholders in the source configuration that get replaced with the
             /// real paths; they must be present there or the paths never get written.
             /// </summary>
-            public InfluxConfInfo ConfInfoList { get; set; }
+            public InfluxConfInfo ConfInfo { get; set; }
             // [users]
             public List<InfluxUserInfo> UserInfoList { get; set; }
             // [[database]]
@@ -207,7 +207,7 @@ namespace InstallerTools
                             return false;
                         }
                     }
-                    if (!Deploy(option.SourceZipPath, option.InstallParentPath, option.InstallDirName, option.ConfInfoList))
+                    if (!Deploy(option.SourceZipPath, option.InstallParentPath, option.InstallDirName, option.ConfInfo))
                     {
                         logger.Error("Failed");
                         return false;
